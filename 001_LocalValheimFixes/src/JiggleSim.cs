@@ -253,7 +253,7 @@ public sealed class BreastJiggle {
         for (int s = 1; s <= n; s++) {
             // s / n reaches 1 on the last substep, which ends on the current gravity.
             var gEff = Lerp(gravHigh, gravLow, (double)s / n);
-            var omX = Cross(localOmega, V), omXB = Cross(localOmegaDot, X);
+            D3 omX = Cross(localOmega, V), omXB = Cross(localOmegaDot, X);
             var euler = Cross(localOmega, Cross(localOmega, X));
             var rel = default(D3); var acc = default(D3);
             for (int i = 0; i < 3; i++) {
@@ -295,7 +295,7 @@ public sealed class BreastJiggle {
         // X is in scaled world units; dividing by parentScale returns to local units. Amount 0
         // gives the rest pose. parentScale and SkinWeight must be nonzero.
         double den = p.Amount / (parentScale * p.SkinWeight);
-        var pX = MulMV(mm, X) * den, pXt = MulMV(mm, Xt) * den;
+        D3 pX = MulMV(mm, X) * den, pXt = MulMV(mm, Xt) * den;
         var disp = pX + pXt;
         var axis = MarkerLocal() - r.Head; double L = Len(axis);
         var aDir = axis * (1.0 / L);

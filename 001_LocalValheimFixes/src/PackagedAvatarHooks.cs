@@ -35,7 +35,7 @@ namespace LocalValheimFixes
             _index = AvatarPackIndex.Build(Paths.PluginPath);
             foreach (var diagnostic in _index.Diagnostics) log.LogWarning(diagnostic);
             var harmony = new Harmony("local.valheim.vrm1springclonefix.packages");
-            // Either both patches apply or neither: on failure, UnpatchSelf removes what this
+            // Either both patches apply or neither: on failure, UnpatchAll removes what this
             // Harmony id applied before rethrowing.
             try
             {
@@ -47,7 +47,7 @@ namespace LocalValheimFixes
             }
             catch
             {
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(harmony.Id);
                 throw;
             }
             log.LogInfo("Packaged avatars indexed: " + _index.Bindings.Count +

@@ -39,6 +39,13 @@ namespace LocalValheimFixes
 
             public Q4(double x, double y, double z, double w) { X = x; Y = y; Z = z; W = w; }
         }
+
+        // A bone's local pose as BreastJiggle.Pose returns it: position, rotation and relative scale.
+        public struct JigglePose
+        {
+            public D3 Position, Scale;
+            public Q4 Quaternion;
+        }
     public sealed class JiggleStage
     {
         // Wave

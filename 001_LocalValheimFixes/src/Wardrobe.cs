@@ -138,7 +138,7 @@ internal static class Wardrobe
         }
         catch
         {
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
             throw;
         }
         log.LogInfo("Avatar wardrobe enabled: Garment_<item>_Q<level> meshes follow worn helmet, chest and legs items; "
