@@ -157,7 +157,7 @@ namespace StandInGame
         }
 
         // A copy of the player skeleton with one skinned renderer over all its bones.
-        private static GameObject Rig(string[] kind)
+        internal static GameObject Rig(string[] kind)
         {
             var rig = new GameObject(kind[0]);
             var bones = Skeleton(rig);

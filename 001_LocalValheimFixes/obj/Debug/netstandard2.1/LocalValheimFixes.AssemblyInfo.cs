@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("LocalValheimFixes")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+2e8ac345b1148f7406e105d6b78c917a74e029d2")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+98d300ddad00f804c742c5d00bcddcbeff0a7238")]
 [assembly: System.Reflection.AssemblyProductAttribute("LocalValheimFixes")]
 [assembly: System.Reflection.AssemblyTitleAttribute("LocalValheimFixes")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
