@@ -27,17 +27,16 @@ namespace BepInEx
         public Version Version { get; }
     }
 
+    // The chainloader orders the plugins by it; the minimum version is not checked here.
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
         public BepInDependency(string DependencyGUID, string MinimumDependencyVersion)
         {
             this.DependencyGUID = DependencyGUID;
-            MinimumVersion = new Version(MinimumDependencyVersion);
         }
 
         public string DependencyGUID { get; }
-        public Version MinimumVersion { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -19,12 +19,13 @@ namespace UnityEngine
 
         public int GetInstanceID() => id;
 
-        // Unity destroys at the end of the frame; here it happens at once.
+        // Unity destroys at the end of the frame; here it happens at once. A transform goes only
+        // with its object.
         public static void Destroy(Object obj)
         {
-            if (!Alive(obj)) return;
+            if (!Alive(obj) || obj is Transform) return;
             if (obj is GameObject go) go.DestroyTree();
-            else if (obj is Component c && !(c is Transform)) c.gameObject.Remove(c);
+            else if (obj is Component c) c.gameObject.Remove(c);
             else obj.destroyed = true;
         }
 
