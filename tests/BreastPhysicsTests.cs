@@ -1,6 +1,6 @@
-using LocalValheimFixes;
 using System.IO;
 using System.Linq;
+using LocalValheimFixes;
 using Xunit;
 
 namespace Tests
