@@ -1,3 +1,6 @@
+using System;
+using System.Globalization;
+using System.IO;
 using NordicGlutePhysics;
 using Xunit;
 
@@ -31,6 +34,8 @@ namespace Tests
         [Fact]
         public void GluteBonesAndPartnersMoveWithTheBodySettleAndFollowAmountLive()
         {
+            // The swing per hip-local displacement does not change with the hip's scale.
+            Assert.InRange(SwingPerDisplacement(2) / SwingPerDisplacement(1), 0.85, 1.15);
             using var s = new Session();
             s.Run("spawn Sigrid", "frames 5");
             var glute = s.Pose("Sigrid", "Glute_L");
@@ -43,6 +48,18 @@ namespace Tests
             Assert.True(Session.Distance(s.Pose("Sigrid", "Glute_R_Thigh"), partner) < 1e-4);
             s.Run("config local.valheim.nordicglutephysics GlutePhysics Amount 0", "move Sigrid 0 0 0.3", "frames 10");
             Assert.True(Session.Distance(s.Pose("Sigrid", "Glute_L"), glute) < 1e-4);
+        }
+
+        // The same move scaled with the avatar; the glute's turn over its shift from rest.
+        static double SwingPerDisplacement(int scale)
+        {
+            using var s = new Session(prepare: f => File.WriteAllText(Path.Combine(f, "VRM", "settings_Sigrid.txt"), "PlayerVrmScale=" + scale));
+            s.Run("spawn Sigrid", "frames 5");
+            var rest = s.Pose("Sigrid", "Glute_L");
+            s.Run("move Sigrid 0 0 " + (0.3 * scale).ToString(CultureInfo.InvariantCulture), "frames 11");
+            var moved = s.Pose("Sigrid", "Glute_L");
+            var q = moved.Rotation;
+            return Math.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z) / (moved.Position - rest.Position).magnitude;
         }
     }
 }

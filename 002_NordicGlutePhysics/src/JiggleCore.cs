@@ -281,7 +281,7 @@ public sealed class GluteSide
         // the hip scale gives hip-local units.
         d = MulMV(b, X) * (p.Amount / sHip); // hip-local, relative to the avatar's own hip (works at any hip scale)
         // Swing (rotation) = the displacement read against a pivot below and in from the glute.
-        D3 rod = (b.C1 * -p.PivotUp + b.C2 * p.PivotIn) * (1.0 / sHip);
+        D3 rod = b.C1 * -p.PivotUp + b.C2 * p.PivotIn;
         double rMid = Len(rod); D3 upMid = rod * (1.0 / rMid);
         // Displacement along the rod does not tilt it; dropping that part keeps it out of the
         // angle cap.
