@@ -34,7 +34,7 @@ sealed class BreastJiggleDriver : MonoBehaviour
 	float recordLeft, recordAsked;
 
 	// Parameters first: the solvers inside are built from them.
-	internal bool Setup(List<(Transform bone, Transform parent)> pairs, JiggleParams p, string label)
+	internal bool Setup(List<(Transform bone, Transform tail)> pairs, JiggleParams p, string label)
 	{
 		who=label;
 		bare=p;
@@ -48,28 +48,28 @@ sealed class BreastJiggleDriver : MonoBehaviour
 		var initial=GetComponent<RuntimeGltfInstance>()?.InitialTransformStates;
 
 		// The direction reference. Without that bone, the model root is used.
-		var chest=FindDeep(transform, "CC_Base_Hip");
+		var hip=FindDeep(transform, "CC_Base_Hip");
 
 		// Left first: the same axis towards the body means mirrored tangents on the two sides,
 		// which the shared parameters require.
-		foreach(var (b, parent) in pairs.OrderBy(x => x.bone.name.Contains("_L_")?0:1))
+		foreach(var (b, tail) in pairs.OrderBy(x => x.bone.name.Contains("_L_")?0:1))
 		{
-			var t=b.parent;
+			var parent=b.parent;
 			// A bone without a parent, or a pair without a tail, is skipped.
-			if(parent==null||t==null)continue;
+			if(tail==null||parent==null)continue;
 
-			Vector3 pp; Quaternion pr;
-			RestTRS(t, initial, out _, out pr);
-			RestTRS(b, initial, out pp, out _);
-			RestTRS(chest!=null ? chest : transform, initial, out var breastChest, out _);
+			Vector3 headRest; Quaternion parentRest;
+			RestTRS(parent, initial, out _, out parentRest);
+			RestTRS(b, initial, out headRest, out _);
+			RestTRS(hip!=null ? hip : transform, initial, out var hipRest, out _);
 			Quaternion localRot=Local(b, initial, out var breastPos);
-			Local(parent, initial, out var tailPos);
+			Local(tail, initial, out var tailPos);
 
 			var rest=BreastJiggle.MakeRest(D(breastPos), Q(localRot),
-				D(tailPos), M(pr), D(pp), D(breastChest));
+				D(tailPos), M(parentRest), D(headRest), D(hipRest));
 
 			breasts.Add(new Breast {
-				Bone=b, Parent=t, RestPos=breastPos, RestRot=localRot, RestScale=b.localScale,
+				Bone=b, Parent=parent, RestPos=breastPos, RestRot=localRot, RestScale=b.localScale,
 				Solver=new BreastJiggle(rest, bare),
 			});
 		}
@@ -80,7 +80,7 @@ sealed class BreastJiggleDriver : MonoBehaviour
 			var r=br.Solver.Rest;
 			var inv=CultureInfo.InvariantCulture;
 
-			string V(D3 @do, string dt)=> @do.X.ToString(dt, inv)+","+@do.Y.ToString(dt, inv)+","+@do.Z.ToString(dt, inv);
+			string V(D3 v, string format)=> v.X.ToString(format, inv)+","+v.Y.ToString(format, inv)+","+v.Z.ToString(format, inv);
 
 			BreastPhysics.Log.LogDebug(
 				$"Breast physics {who}/{br.Bone.name}: hand {r.Hand}, out {V(r.Basis.C0, "0.###")}, up {V(r.Basis.C1, "0.###")}, "
@@ -246,8 +246,8 @@ sealed class BreastJiggleDriver : MonoBehaviour
 		if(support!=aim && dt>0)
 		{
 			// At dt 0.02 each frame moves support by about 0.067, so a full swing takes 15 frames.
-			double step=dt/0.3;
-			support=aim>support ? System.Math.Min(aim, support+step) : System.Math.Max(aim, support-step);
+			double step=dt/JiggleParams.SupportBlendSeconds;
+			support=aim>support ? Math.Min(aim, support+step) : Math.Max(aim, support-step);
 		}
 
 		// The ends use the stored sets; the middle case writes into one pre-allocated set.

@@ -48,9 +48,9 @@ static class BreastPhysics {
             "breast offsets to BepInEx/breast-physics-records/*.csv, starting when the avatar " +
             "appears and again whenever the setting changes in game.");
 
-        var disable = enhancedAssembly.GetType("EnhancedValheimVRM.VrmInstance", false);
+        var vrmInstance = enhancedAssembly.GetType("EnhancedValheimVRM.VrmInstance", false);
         // Without the type the player name is left out of the log label.
-        Owner = disable != null ? AccessTools.DeclaredField(disable, "_player") : null;
+        Owner = vrmInstance != null ? AccessTools.DeclaredField(vrmInstance, "_player") : null;
         // Checked once: when disabled nothing is patched, and Attach returns early for every
         // avatar.
         if (!Enabled.Value) {
@@ -59,12 +59,12 @@ static class BreastPhysics {
         }
         // Drive the breasts right after the spring service's step, once the bones are
         // posed for the frame and before anything is drawn.
-        var loadSpring = AccessTools.DeclaredMethod(
+        var serviceLateUpdate = AccessTools.DeclaredMethod(
             typeof(FastSpringBoneService), "LateUpdate", Type.EmptyTypes);
         try {
-            if (loadSpring == null) throw new MissingMethodException("FastSpringBoneService.LateUpdate");
+            if (serviceLateUpdate == null) throw new MissingMethodException("FastSpringBoneService.LateUpdate");
             new Harmony("local.valheim.vrm1springclonefix.breastphysics").Patch(
-                loadSpring, postfix: new HarmonyMethod(typeof(BreastPhysics), nameof(AfterSprings)));
+                serviceLateUpdate, postfix: new HarmonyMethod(typeof(BreastPhysics), nameof(AfterSprings)));
         } catch (Exception ex) {
             log.LogWarning("Breast physics: spring service hook unavailable, avatars step in " +
                 "their own LateUpdate: " + ex.Message);

@@ -176,8 +176,7 @@ public sealed class BreastJiggle {
     // differences of filtered velocities in the parent frame and limits scale with parentScale.
     public void Step(double dt, D3 parentPos, M3 parentRot, double parentScale = 1) {
         var p = Params; var r = Rest;
-        double scale = parentScale;
-        var marker = parentPos + MulMV(parentRot, MarkerLocal()) * scale;
+        var marker = parentPos + MulMV(parentRot, MarkerLocal()) * parentScale;
         var m = MulMM(parentRot, r.Basis);
 
         // !(dt > 0) also catches NaN. No state changes on such a frame.
@@ -264,13 +263,13 @@ public sealed class BreastJiggle {
                 double k = 2 * Math.PI * stage.Freq[i];
                 acc[i] = rel[i] - k * k * X[i] - 2 * stage.Zeta[i] * k * V[i];
             }
-            SoftLimit(ref acc, X, stage, scale, p);
+            SoftLimit(ref acc, X, stage, parentScale, p);
             // Semi-implicit Euler: velocity is updated first, then position uses the new velocity.
             for (int i = 0; i < 3; i++) V[i] += acc[i] * h;
-            double vmag = Len(V), vlim = p.MaxSpeed * scale;
+            double vmag = Len(V), vlim = p.MaxSpeed * parentScale;
             if (vmag > vlim) V = V * (vlim / vmag);
             for (int i = 0; i < 3; i++) X[i] += V[i] * h;
-            HardLimit(ref X, ref V, stage, scale, p.HardAt, p.Bounce);
+            HardLimit(ref X, ref V, stage, parentScale, p.HardAt, p.Bounce);
             if (p.Tip.On) {
                 for (int i = 0; i < 3; i++) {
                     double k = 2 * Math.PI * p.Tip.Freq[i];
@@ -278,7 +277,7 @@ public sealed class BreastJiggle {
                     double rate = -(acc[i] - rel[i]) - k * k * Xt[i] - 2 * p.Tip.Zeta[i] * k * Vt[i];
                     Vt[i] += rate * h; Xt[i] += Vt[i] * h;
                 }
-                HardLimit(ref Xt, ref Vt, p.Tip, scale, p.HardAt, p.Bounce);
+                HardLimit(ref Xt, ref Vt, p.Tip, parentScale, p.HardAt, p.Bounce);
             }
         }
         // Tip state is zeroed while the tip is off, so Displacement is X alone.

@@ -19,8 +19,8 @@ namespace LocalValheimFixes
         internal static void Install(Assembly enhancedAssembly, ManualLogSource log)
         {
             // Verify all host members before any successful resolution patch is enabled.
-            var packagedFilesConstants = enhancedAssembly.GetType("EnhancedValheimVRM.Constants+Vrm", true);
-            var find = AccessTools.DeclaredMethod(packagedFilesConstants, "Find", new[] { typeof(string) });
+            var vrmConstants = enhancedAssembly.GetType("EnhancedValheimVRM.Constants+Vrm", true);
+            var find = AccessTools.DeclaredMethod(vrmConstants, "Find", new[] { typeof(string) });
             var outfitType = enhancedAssembly.GetType("EnhancedValheimVRM.OutfitController", true);
             var generate = AccessTools.DeclaredMethod(outfitType, "Generate", Type.EmptyTypes);
             _outfitPath = AccessTools.DeclaredField(outfitType, "_path");

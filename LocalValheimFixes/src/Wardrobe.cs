@@ -157,8 +157,7 @@ internal static class Wardrobe
             GameObject clone = Clone.GetValue(__instance) as GameObject;
             if (clone == null || clone.GetComponent<WardrobeView>() != null)
                 return;
-            List<Garment> plain, under;
-            plain = Collect(clone, out under);
+            List<Garment> plain = Collect(clone, out List<Garment> under);
             if (plain.Count == 0 && under.Count == 0)
                 return;
             var view = clone.AddComponent<WardrobeView>();
@@ -175,7 +174,7 @@ internal static class Wardrobe
                 state.Applied = false;
                 state.NextLookup = Time.frameCount + RetryFrames;
             }
-            Log.LogInfo($"Avatar garments" + (player == null ? "" : $" on {player.GetPlayerName()}") + ": " +
+            Log.LogInfo("Avatar garments" + (player == null ? "" : $" on {player.GetPlayerName()}") + ": " +
                 string.Join(", ", plain.Concat(under).Select(g => g.Node.name +
                     (g.Masks.Count > 0 ? $" (skin masks: {g.Masks.Count})" : ""))));
         }
@@ -336,13 +335,13 @@ internal static class Wardrobe
             int marker = name.LastIndexOf("_Q", StringComparison.Ordinal);
             if (!name.StartsWith(Prefix, StringComparison.Ordinal) || marker <= Prefix.Length)
                 continue;
-            int quality = marker + 2, digits;
-            while (quality < name.Length && char.IsDigit(name[quality]))
-                quality++;
+            int end = marker + 2, level;
+            while (end < name.Length && char.IsDigit(name[end]))
+                end++;
             // The level needs at least one digit. Text after the digits is ignored. A digit run
             // too long for int fails TryParse and the node is skipped.
-            if (quality == marker + 2 || !int.TryParse(
-                name.Substring(marker + 2, quality - marker - 2), out digits))
+            if (end == marker + 2 || !int.TryParse(
+                name.Substring(marker + 2, end - marker - 2), out level))
             {
                 continue;
             }
@@ -352,7 +351,7 @@ internal static class Wardrobe
             result.Add(new Garment
             {
                 Node = transform.gameObject, Renderer = renderer,
-                Item = name.Substring(Prefix.Length, marker - Prefix.Length), Level = digits
+                Item = name.Substring(Prefix.Length, marker - Prefix.Length), Level = level
             });
         }
         // The blend shape scan only runs if some garment was found.
