@@ -75,10 +75,10 @@ public sealed class GlutePhysicsPlugin : BaseUnityPlugin
         ServiceFrame = Time.frameCount;
         // Runs backwards so RemoveAt skips nothing. Destroyed drivers compare equal to null in
         // Unity and are dropped.
-        for (int q = Drivers.Count - 1; q >= 0; q--)
+        for (int i = Drivers.Count - 1; i >= 0; i--)
         {
-            GluteJiggleDriver driver = Drivers[q];
-            if (driver == null) { Drivers.RemoveAt(q); continue; }
+            GluteJiggleDriver driver = Drivers[i];
+            if (driver == null) { Drivers.RemoveAt(i); continue; }
             try { driver.Tick(); }
             catch (Exception ex) { GlutePhysicsPlugin.Log.LogError("Glute physics step failed, driver stopped: " + ex); driver.enabled = false; }
         }

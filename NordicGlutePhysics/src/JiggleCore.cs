@@ -162,13 +162,13 @@ public sealed class GluteSide
         // frame's angular velocity are read from the change since the last frame, smoothed,
         // and differentiated into the linear acceleration plus the rotational part
         // (angular acceleration x lever, weighted by Twist - 1).
-        double cosang = 1;
-        // mt is the trace of prev.M^T * cur, so cosang holds the turn angle in radians. The clamp
+        double ang = 0;
+        // mt is the trace of prev.M^T * cur, so ang holds the turn angle in radians. The clamp
         // keeps Acos defined under rounding.
-        if (hasPrev) { double mt = 0; for (int i = 0; i < 3; i++) mt += Dot(prev.M.Col(i), cur.Col(i)); cosang = Math.Acos(Math.Max(-1, Math.Min(1, (mt - 1) / 2))); }
+        if (hasPrev) { double mt = 0; for (int i = 0; i < 3; i++) mt += Dot(prev.M.Col(i), cur.Col(i)); ang = Math.Acos(Math.Max(-1, Math.Min(1, (mt - 1) / 2))); }
         // Re-seeds when dt is above 0.1 s, the anchor jumps more than 1 unit, or the frame turns
         // past 90 degrees.
-        if (!hasPrev || dt > 0.1 || Len(anchor - prev.A) > 1 || cosang > Math.PI/2) // no valid previous frame, or a jump
+        if (!hasPrev || dt > 0.1 || Len(anchor - prev.A) > 1 || ang > Math.PI/2) // no valid previous frame, or a jump
         {
             prev = new Prev { A = anchor, M = cur, P = hip.P, V = new D3(0,0,0), W = new D3(0,0,0), N = 0, Dt = dt };
             hasPrev = true;
@@ -176,38 +176,38 @@ public sealed class GluteSide
             // reaches the spring two frames after a re-seed.
             return; // re-seeded: the point rests this frame
         }
-        D3 relPivot = new D3(0,0,0);
+        D3 omega = new D3(0,0,0);
         // The summed cross products lie along the rotation axis with length 2 sin(angle). The
         // 90-degree re-seed keeps this away from 180 degrees, where the sum vanishes.
-        for (int i = 0; i < 3; i++) relPivot = relPivot + Cross(prev.M.Col(i), cur.Col(i));
-        double rangl = Len(relPivot);
+        for (int i = 0; i < 3; i++) omega = omega + Cross(prev.M.Col(i), cur.Col(i));
+        double rangl = Len(omega);
         // Rescaled to angle/dt: 0.05 rad over dt 0.02 gives 2.5 rad/s.
-        relPivot = rangl > 1e-12 ? relPivot * (cosang / (dt * rangl)) : new D3(0,0,0);
+        omega = rangl > 1e-12 ? omega * (ang / (dt * rangl)) : new D3(0,0,0);
         D3 transV = (anchor - prev.A) * (1.0 / dt);
         // One-pole factor: FilterHz 12 at dt 1/60 gives about 0.72. FilterHz 0 turns smoothing
         // off.
         double aF = p.FilterHz > 0 ? 1 - Math.Exp(-2 * Math.PI * p.FilterHz * dt) : 1;
         bool first = prev.N == 0;
         D3 smV = first ? transV : Lerp(prev.V, transV, aF);
-        D3 smW = first ? relPivot : Lerp(prev.W, relPivot, aF);
+        D3 smW = first ? omega : Lerp(prev.W, omega, aF);
         // Each smoothed velocity belongs to the middle of its interval, so their difference spans
         // the mean of the two dt values.
         double dts = (prev.Dt + dt) / 2;
-        D3 speedDrive = first ? new D3(0,0,0) : (smV - prev.V) * (1.0 / dts);
+        D3 accel = first ? new D3(0,0,0) : (smV - prev.V) * (1.0 / dts);
         D3 angAcc = first ? new D3(0,0,0) : (smW - prev.W) * (1.0 / dts);
         // prev.A - prev.P is the lever from the hip origin to the anchor. Twist 1 drops this term;
         // the default 2 adds it once.
-        speedDrive = speedDrive + Cross(angAcc, prev.A - prev.P) * (p.Twist - 1);
+        accel = accel + Cross(angAcc, prev.A - prev.P) * (p.Twist - 1);
         // soft ceiling on the measured acceleration
-        speedDrive = speedDrive * (1.0 / Math.Sqrt(1 + Dot(speedDrive, speedDrive) / (p.MaxAccel * p.MaxAccel)));
-        D3 loD = MulMtV(prev.M, speedDrive);
+        accel = accel * (1.0 / Math.Sqrt(1 + Dot(accel, accel) / (p.MaxAccel * p.MaxAccel)));
+        D3 localAccel = MulMtV(prev.M, accel);
         // 1st-order HP removes the steady offset; the rest of the signal is split by amplitude
         double bHp = p.HpHz > 0 ? 1 - Math.Exp(-2 * Math.PI * p.HpHz * dt) : 0;
         // HpHz 0.8 at dt 1/60 gives a factor of about 0.08. HpHz 0 freezes Lp, so after a Reset hp
         // is the whole signal.
-        Lp = Lerp(Lp, loD, bHp);
-        D3 hp = loD - Lp;
-        D3 odd = new D3(0,0,0);
+        Lp = Lerp(Lp, localAccel, bHp);
+        D3 hp = localAccel - Lp;
+        D3 split = new D3(0,0,0);
         // An EnvAttack or EnvRelease of 0 gives a factor of 1, so the envelope jumps straight to
         // the input.
         double aE = 1 - Math.Exp(-dt / p.EnvAttack), rE = 1 - Math.Exp(-dt / p.EnvRelease);
@@ -219,7 +219,7 @@ public sealed class GluteSide
             // |hp| 5 give over 2 and under 3, so the output is 2 + 0.3 x 3 = 2.9 at the preset
             // Steady.
             double over = Math.Max(0, m - th), under = Math.Min(m, th);
-            odd[i] = Math.Sign(hp[i]) * (over + p.Steady * under);
+            split[i] = Math.Sign(hp[i]) * (over + p.Steady * under);
             Env[i] = Env[i] + (m - Env[i]) * (m > Env[i] ? aE : rE);
         }
         // drive rhythm: two cascaded first-order lowpasses on the drive, so heel vibration cannot
@@ -229,10 +229,10 @@ public sealed class GluteSide
         {
             // Both stages use the same factor. DriveHz 0 passes the split signal straight through.
             double bd = 1 - Math.Exp(-2 * Math.PI * p.DriveHz * dt);
-            F1 = Lerp(F1, odd, bd);
+            F1 = Lerp(F1, split, bd);
             F2 = Lerp(F2, F1, bd);
         }
-        else { F1 = odd; F2 = odd; }
+        else { F1 = split; F2 = split; }
         D3 drive = F2;
         Drive = drive;
 
@@ -276,10 +276,9 @@ public sealed class GluteSide
     {
         GluteParams p = Params;
         M3 b = Basis;
-        double sHip = hipScale;
         // X is in world units along the driving axes. Basis turns it hip-local, and dividing by
         // the hip scale gives hip-local units.
-        d = MulMV(b, X) * (p.Amount / sHip); // hip-local, relative to the avatar's own hip (works at any hip scale)
+        d = MulMV(b, X) * (p.Amount / hipScale); // hip-local, relative to the avatar's own hip (works at any hip scale)
         // Swing (rotation) = the displacement read against a pivot below and in from the glute.
         D3 rod = b.C1 * -p.PivotUp + b.C2 * p.PivotIn;
         double rMid = Len(rod); D3 upMid = rod * (1.0 / rMid);
