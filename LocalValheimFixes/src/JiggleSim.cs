@@ -221,8 +221,8 @@ public sealed class BreastJiggle {
         var localOmega = MulMtV(m, wf) * r.Hand;   // current basis
         var localOmegaDot = MulMtV(m, af) * r.Hand; // angular acceleration, for the Euler term
         // Gravity in the previous and current basis; the substeps interpolate between them.
-        var gravHigh = MulMtV(prevM, new D3(0, -g, 0));
-        var gravLow = MulMtV(m, new D3(0, -g, 0));
+        var gravPrev = MulMtV(prevM, new D3(0, -g, 0));
+        var gravCur = MulMtV(m, new D3(0, -g, 0));
         Accel = localAccel;
 
         var stage = p.Base; var sw = p.Swing; TwistRate = localOmega.Y;
@@ -251,14 +251,14 @@ public sealed class BreastJiggle {
         double h = dt / n;
         for (int s = 1; s <= n; s++) {
             // s / n reaches 1 on the last substep, which ends on the current gravity.
-            var gEff = Lerp(gravHigh, gravLow, (double)s / n);
-            D3 omX = Cross(localOmega, V), omXB = Cross(localOmegaDot, X);
-            var euler = Cross(localOmega, Cross(localOmega, X));
+            var gEff = Lerp(gravPrev, gravCur, (double)s / n);
+            D3 coriolis = Cross(localOmega, V), euler = Cross(localOmegaDot, X);
+            var centrifugal = Cross(localOmega, Cross(localOmega, X));
             var rel = default(D3); var acc = default(D3);
             for (int i = 0; i < 3; i++) {
                 // Frame forces: -a, Coriolis -2ω×v, -ω̇×x and centrifugal -ω×(ω×x). Rest gravity
                 // is subtracted on axis 1, so only tilt from the rest orientation pulls.
-                rel[i] = p.Inertia * (-localAccel[i] - 2 * omX[i] - omXB[i] - euler[i]) + p.Gravity * (gEff[i] - (i == 1 ? -g : 0));
+                rel[i] = p.Inertia * (-localAccel[i] - 2 * coriolis[i] - euler[i] - centrifugal[i]) + p.Gravity * (gEff[i] - (i == 1 ? -g : 0));
                 // k is the angular frequency. The spring term is k² and the damping term is 2ζk.
                 double k = 2 * Math.PI * stage.Freq[i];
                 acc[i] = rel[i] - k * k * X[i] - 2 * stage.Zeta[i] * k * V[i];

@@ -281,15 +281,15 @@ public sealed class GluteSide
         d = MulMV(b, X) * (p.Amount / hipScale); // hip-local, relative to the avatar's own hip (works at any hip scale)
         // Swing (rotation) = the displacement read against a pivot below and in from the glute.
         D3 rod = b.C1 * -p.PivotUp + b.C2 * p.PivotIn;
-        double rMid = Len(rod); D3 upMid = rod * (1.0 / rMid);
+        double rodLen = Len(rod); D3 rodDir = rod * (1.0 / rodLen);
         // Displacement along the rod does not tilt it; dropping that part keeps it out of the
         // angle cap.
-        D3 dRot = d * p.RotShare; dRot = dRot - upMid * Dot(dRot, upMid); // twist is not produced
+        D3 dRot = d * p.RotShare; dRot = dRot - rodDir * Dot(dRot, rodDir); // twist is not produced
         // smooth limit on the swing angle: linear for small turns, settling near MaxTurnDeg
-        double cap = rMid * Math.Tan(p.MaxTurnDeg * Math.PI / 180);
+        double cap = rodLen * Math.Tan(p.MaxTurnDeg * Math.PI / 180);
         double n = Len(dRot);
         if (n > 1e-12) dRot = dRot * (cap * Math.Tanh(n / cap) / n);
-        Q = QFromTo(upMid, Norm(rod + dRot));
+        Q = QFromTo(rodDir, Norm(rod + dRot));
     }
 
     // Local pose for the glute bone and the thigh bone. The thigh bone rotates so its
